@@ -194,7 +194,7 @@ namespace C1VirtualDirectory
 		private static void usage(string marg)
 		{
 			string strGuid = 
-				System.Reflection.Assembly.GetExecutingAssembly().FullName.Split(",;".ToCharArray())[2];
+				System.Reflection.Assembly.GetExecutingAssembly().FullName.Split(",=".ToCharArray())[2];
 			
 			string ver = "(Version: " + strGuid + ")";
 			

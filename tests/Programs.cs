@@ -1,0 +1,66 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using System.Windows.Forms;
+using Xunit;
+
+// message boxes and the programs' shared state are kept out of parallel runs
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Tests
+{
+	// starts a program's Main as its user would, with the texts of the message boxes it shows
+	static class Programs
+	{
+		public const string VirtualDirectory = "001_C1VirtualDirectory/src/TestMultipleC1Charts/C1VirtualDirectory";
+		public const string LaunchUrlV4 = "002_06C1LaunchUrlV4/src/TalraLio/06_C1LaunchUrlV4";
+		public const string LaunchUrlPart = "003_part/src";
+
+		// <root>/tests/bin/<configuration>/net48: each program is built to <root>/<folder>/bin/<configuration>/net48
+		static readonly string testDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
+		static readonly string root = Path.GetFullPath(Path.Combine(testDir, "../../../.."));
+
+		public static string Dir(string folder)
+		{
+			return Path.Combine(root, folder, testDir.Substring(Path.Combine(root, "tests").Length + 1));
+		}
+
+		public static List<string> Run(string folder, params string[] args)
+		{
+			string name = folder == VirtualDirectory ? "C1VirtualDirectory.exe" : "C1LaunchUrl.exe";
+			// both launchers are named C1LaunchUrl: LoadFile keeps them apart
+			Assembly program = Assembly.LoadFile(Path.Combine(Dir(folder), name));
+			List<string> boxes = new List<string>();
+			Timer timer = new Timer { Interval = 200 };
+			timer.Tick += delegate
+			{
+				List<Form> open = new List<Form>();
+				foreach (Form box in Application.OpenForms)
+				{
+					open.Add(box);
+				}
+				foreach (Form box in open)
+				{
+					boxes.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box));
+					box.Close();
+				}
+			};
+			timer.Start();
+			try
+			{
+				program.EntryPoint.Invoke(null, new object[] { args });
+			}
+			catch (TargetInvocationException e)
+			{
+				ExceptionDispatchInfo.Capture(e.InnerException).Throw();
+			}
+			finally
+			{
+				timer.Dispose();
+			}
+			return boxes;
+		}
+	}
+}
