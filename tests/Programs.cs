@@ -20,18 +20,18 @@ namespace Tests
 
 		// <root>/tests/bin/<configuration>/net48: each program is built to <root>/<folder>/bin/<configuration>/net48
 		static readonly string testDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/', '\\');
-		static readonly string root = Path.GetFullPath(Path.Combine(testDir, "../../../.."));
+		public static readonly string Root = Path.GetFullPath(Path.Combine(testDir, "../../../.."));
 
 		public static string Dir(string folder)
 		{
-			return Path.Combine(root, folder, testDir.Substring(Path.Combine(root, "tests").Length + 1));
+			return Path.Combine(Root, folder, testDir.Substring(Path.Combine(Root, "tests").Length + 1));
 		}
 
 		public static List<string> Run(string folder, params string[] args)
 		{
 			string name = folder == VirtualDirectory ? "C1VirtualDirectory.exe" : "C1LaunchUrl.exe";
-			// both launchers are named C1LaunchUrl: LoadFile keeps them apart
-			Assembly program = Assembly.LoadFile(Path.Combine(Dir(folder), name));
+			// both launchers are named C1LaunchUrl: LoadFile keeps them apart; LoadFrom finds the stand-in beside C1VirtualDirectory
+			Assembly program = folder == VirtualDirectory ? Assembly.LoadFrom(Path.Combine(Dir(folder), name)) : Assembly.LoadFile(Path.Combine(Dir(folder), name));
 			List<string> boxes = new List<string>();
 			Timer timer = new Timer { Interval = 200 };
 			timer.Tick += delegate
