@@ -29,9 +29,10 @@ namespace Tests
 
 		public static List<string> Run(string folder, params string[] args)
 		{
-			string name = folder == VirtualDirectory ? "C1VirtualDirectory.exe" : "C1LaunchUrl.exe";
 			// both launchers are named C1LaunchUrl: LoadFile keeps them apart; LoadFrom finds the stand-in beside C1VirtualDirectory
-			Assembly program = folder == VirtualDirectory ? Assembly.LoadFrom(Path.Combine(Dir(folder), name)) : Assembly.LoadFile(Path.Combine(Dir(folder), name));
+			Assembly program = folder == VirtualDirectory
+				? Assembly.LoadFrom(Path.Combine(Dir(folder), "C1VirtualDirectory.exe"))
+				: Assembly.LoadFile(Path.Combine(Dir(folder), "C1LaunchUrl.exe"));
 			List<string> boxes = new List<string>();
 			Timer timer = new Timer { Interval = 200 };
 			timer.Tick += delegate
