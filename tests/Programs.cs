@@ -15,7 +15,7 @@ namespace Tests
 	static class Programs
 	{
 		public const string VirtualDirectory = "001_C1VirtualDirectory/src/TestMultipleC1Charts/C1VirtualDirectory";
-		public const string LaunchUrlV4 = "002_06C1LaunchUrlV4/src/TalraLio/06_C1LaunchUrlV4";
+		public const string LaunchUrlV4 = "002_06C1LaunchUrlV4/src";
 		public const string LaunchUrlPart = "003_part/src";
 
 		// <root>/tests/bin/<configuration>/net48: each program is built to <root>/<folder>/bin/<configuration>/net48
