@@ -17,9 +17,9 @@ namespace C1LaunchUrl
 			if (args.Length == 0)
 				Usage();
 
-			foreach (string line in args)
+			foreach (string arg in args)
 			{
-				string lower = line.ToLower();
+				string lower = arg.ToLower();
 				if (lower == "-debug")
 				{
 					Debugger.Break();
@@ -32,16 +32,16 @@ namespace C1LaunchUrl
 				{
 					if (test)
 					{
-						result = TestUrl(line + "?track=false");
+						result = TestUrl(arg + "?track=false");
 						if (!result)
-							result = TestUrl(line);
+							result = TestUrl(arg);
 					}
 					else
                         result = true;
 	
 					if (result)
 					{
-						Process.Start(line);
+						Process.Start(arg);
 					}
  				}
 			}

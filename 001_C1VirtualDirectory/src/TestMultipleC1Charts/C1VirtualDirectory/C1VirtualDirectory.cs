@@ -193,10 +193,10 @@ namespace C1VirtualDirectory
 
 		private static void usage(string marg)
 		{
-			string strGuid = 
+			string strVersion = 
 				System.Reflection.Assembly.GetExecutingAssembly().FullName.Split(",=".ToCharArray())[2];
 			
-			string ver = "(Version: " + strGuid + ")";
+			string ver = "(Version: " + strVersion + ")";
 			
 			string msg = 
 				"C1VirtualDirectory.exe [create|delete|mimemap] parent vdirname dirname [vdirprops]\r\n"
