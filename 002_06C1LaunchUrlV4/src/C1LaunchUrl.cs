@@ -13,7 +13,6 @@ namespace C1LaunchUrl
             bool testQuery = false;
             bool canContinue = true;
 
-            string arg;
             string lcarg;
 
             if (args.Length == 0)
@@ -28,9 +27,8 @@ namespace C1LaunchUrl
             // if '-test' encountered, don't actually launch the URL unless it passes a test (must return HttpStatusCode.OK or HttpStatusCode.Found)
             // if no '-test' encountered, just launch the URL
 
-            foreach (string a in args)
+            foreach (string arg in args)
             {
-                arg = a;
                 lcarg = arg.ToLower();
                 if (lcarg == "-debug")
                 {

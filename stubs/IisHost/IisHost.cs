@@ -313,8 +313,7 @@ namespace System.ServiceProcess
 	public enum ServiceControllerStatus
 	{
 		Stopped = 1,
-		Running = 4,
-		ContinuePending = 5
+		Running = 4
 	}
 
 	// Services.txt holds a line per installed service: its name and status

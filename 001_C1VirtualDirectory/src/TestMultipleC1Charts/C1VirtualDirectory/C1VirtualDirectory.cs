@@ -588,12 +588,10 @@ namespace C1VirtualDirectory
 				get
 				{
 					string ret = "InvalidServiceObject";
-					ServiceControllerStatus status = ServiceControllerStatus.ContinuePending;
 					
 					try
 					{
-						status = this.Status;
-						ret = status.ToString();
+						ret = this.Status.ToString();
 					}
 					catch
 					{
